@@ -1,0 +1,27 @@
+using ZalvaviaVPNLite.Core.Managers;
+using DravaTix.Desktop.Enums;
+using DravaTix.Desktop.States;
+using System;
+
+namespace DravaTix.Desktop.ViewModels;
+
+/// <summary>
+/// Base for pages that need a signed-in user.
+/// </summary>
+public abstract class AuthenticatedPageViewModel : PageViewModel
+{
+    protected readonly IWindowState WindowState;
+
+    public IStateManager StateManager { get; }
+
+    protected AuthenticatedPageViewModel(PageName pageName, IStateManager stateManager, IWindowState windowState) : base(pageName)
+    {
+        StateManager = stateManager ?? throw new ArgumentNullException(nameof(stateManager));
+        WindowState = windowState ?? throw new ArgumentNullException(nameof(windowState));
+
+        // An unauthenticated user is sent to the login page during construction; the page object
+        // is still created.
+        if (!StateManager.UserState.IsAuthenticated)
+            WindowState.SetCurrentPage(PageName.Login, true);
+    }
+}
