@@ -2,7 +2,6 @@ using DravaTix.Desktop.Options;
 using ZalvaviaVPNLite.Core.Managers;
 using DravaTix.Desktop.Enums;
 using DravaTix.Desktop.States;
-using DravaTix.Desktop.Views.Controls;
 using DravaTix.Desktop.Views.Dialogs;
 using System;
 using ZalvaviaVPNLite.Core.Constants;

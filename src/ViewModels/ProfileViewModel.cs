@@ -11,7 +11,6 @@ using ZalvaviaVPNLite.Core.States;
 using Microsoft.Extensions.Options;
 using DravaTix.Desktop.Converters;
 using DravaTix.Desktop.Enums;
-using DravaTix.Desktop.Extensions;
 using DravaTix.Desktop.Options;
 using DravaTix.Desktop.Services;
 using DravaTix.Desktop.States;

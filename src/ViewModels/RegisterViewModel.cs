@@ -1,7 +1,7 @@
-using IxmeZa.Core.Enums;
-using IxmeZa.Core.Extensions;
-using IxmeZa.Core.Helpers;
-using IxmeZa.Core.Managers;
+using ZalvaviaVPNLite.Core.Enums;
+using ZalvaviaVPNLite.Core.Extensions;
+using ZalvaviaVPNLite.Core.Helpers;
+using ZalvaviaVPNLite.Core.Managers;
 using Avalonia.Controls.Notifications;
 using DravaTix.Desktop.Converters;
 using DravaTix.Desktop.Enums;
@@ -31,12 +31,12 @@ public class RegisterViewModel : PageViewModel
     private readonly IAuthManager _authManager;
     private readonly INotificationService _notificationService;
     private readonly IWindowState _windowState;
-    private readonly IxmeZa.Core.Managers.IStateManager _stateManager;
-    private readonly IxmeZa.Core.Managers.IAppManager _appManager;
+    private readonly ZalvaviaVPNLite.Core.Managers.IStateManager _stateManager;
+    private readonly ZalvaviaVPNLite.Core.Managers.IAppManager _appManager;
     private readonly AppSettings _appSettings;
 
     public RegisterViewModel(IAuthManager authManager, INotificationService notificationService,
-        IWindowState windowState, IxmeZa.Core.Managers.IStateManager stateManager, IxmeZa.Core.Managers.IAppManager appManager, IOptions<AppSettings> appSettings) : base(
+        IWindowState windowState, ZalvaviaVPNLite.Core.Managers.IStateManager stateManager, ZalvaviaVPNLite.Core.Managers.IAppManager appManager, IOptions<AppSettings> appSettings) : base(
         PageName.Register)
     {
         // Dependencies are checked eagerly so a missing registration fails at construction rather
@@ -154,7 +154,7 @@ var localizedLanguages =
             // The state is changed before the culture below. The subscription in the constructor
             // then posts its refresh, which runs after this setter finishes and so reads the new
             // culture.
-            _stateManager.SettingState.Language = (IxmeZa.Core.Enums.LanguageEnum)SelectedLanguage.Value;
+            _stateManager.SettingState.Language = (ZalvaviaVPNLite.Core.Enums.LanguageEnum)SelectedLanguage.Value;
             // The save is started but not awaited, so the setter returns before the settings are
             // stored.
             _appManager.UpdateSettingsAsync(_stateManager.SettingState);
@@ -163,8 +163,8 @@ var localizedLanguages =
             // invariant culture's resources.
             DravaTix.Desktop.Assets.Localizations.Resources.Culture = _stateManager.SettingState.Language switch
             {
-                IxmeZa.Core.Enums.LanguageEnum.CHS => new CultureInfo("zh-Hans"),
-                IxmeZa.Core.Enums.LanguageEnum.EN => new CultureInfo("en-US"),
+                ZalvaviaVPNLite.Core.Enums.LanguageEnum.CHS => new CultureInfo("zh-Hans"),
+                ZalvaviaVPNLite.Core.Enums.LanguageEnum.EN => new CultureInfo("en-US"),
                 _ => new CultureInfo(CultureInfo.InvariantCulture.Name)
             };
         }
@@ -385,7 +385,7 @@ var localizedLanguages =
     public async Task UpdateSettingAsyncFrmRegister()
     {
         // The null-forgiving operators mean this throws if no language is selected.
-        IxmeZa.Core.Models.Entities.Settings settings = new() { Language = (IxmeZa.Core.Enums.LanguageEnum)SelectedLanguage!.Value! };
+        ZalvaviaVPNLite.Core.Models.Entities.Settings settings = new() { Language = (ZalvaviaVPNLite.Core.Enums.LanguageEnum)SelectedLanguage!.Value! };
 
         await Dispatcher.UIThread.InvokeAsync(() =>
         {
@@ -393,7 +393,7 @@ var localizedLanguages =
             // The language is set to some other value first and then to the target. This forces a
             // change notification even when the target equals the current value, so the
             // subscription refreshes the texts. It needs the enum to have at least two values.
-            var reverseLanguage = Enum.GetValues<IxmeZa.Core.Enums.LanguageEnum>()
+            var reverseLanguage = Enum.GetValues<ZalvaviaVPNLite.Core.Enums.LanguageEnum>()
                 .First(l => l != targetSettings.Language);
             _stateManager.SettingState.Language = reverseLanguage;
             
@@ -401,8 +401,8 @@ var localizedLanguages =
 
             DravaTix.Desktop.Assets.Localizations.Resources.Culture = settings.Language switch
             {
-                IxmeZa.Core.Enums.LanguageEnum.CHS => new CultureInfo("zh-Hans"),
-                IxmeZa.Core.Enums.LanguageEnum.EN => new CultureInfo("en-US"),
+                ZalvaviaVPNLite.Core.Enums.LanguageEnum.CHS => new CultureInfo("zh-Hans"),
+                ZalvaviaVPNLite.Core.Enums.LanguageEnum.EN => new CultureInfo("en-US"),
                 _ => new CultureInfo(CultureInfo.InvariantCulture.Name)
             };
             // Not awaited, so the caller's await ends once the state and culture are set, not once

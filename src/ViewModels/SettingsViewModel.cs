@@ -2,9 +2,9 @@ using System;
 using System.Threading.Tasks;
 using Avalonia.Controls.Notifications;
 using Avalonia.Threading;
-using IxmeZa.Core.Managers;
-using IxmeZa.Core.Models.Data;
-using IxmeZa.Core.States;
+using ZalvaviaVPNLite.Core.Managers;
+using ZalvaviaVPNLite.Core.Models.Data;
+using ZalvaviaVPNLite.Core.States;
 using DialogHostAvalonia;
 using Microsoft.Extensions.Options;
 using Material.Icons;
@@ -17,7 +17,7 @@ using DravaTix.Desktop.States;
 using DravaTix.Desktop.Views.Dialogs;
 using ReactiveUI;
 using Serilog;
-using IxmeZa.Core.Proxies;
+using ZalvaviaVPNLite.Core.Proxies;
 
 namespace DravaTix.Desktop.ViewModels;
 

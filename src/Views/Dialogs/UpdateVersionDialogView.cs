@@ -3,7 +3,7 @@ using DravaTix.Desktop.Controls.Dialogs;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using DravaTix.Desktop.ViewModels.Dialogs;
-using IxmeZa.Core.Models.Data;
+using ZalvaviaVPNLite.Core.Models.Data;
 
 namespace DravaTix.Desktop.Views.Dialogs;
 
@@ -13,6 +13,10 @@ public partial class UpdateVersionDialogView : WindowDialogControl
     /// A null info still builds a dialog: empty version and URL, and the update is not forced.
     /// </summary>
     public UpdateVersionDialogView(AppVersionInfo info) : this(info?.NewVersion ?? string.Empty, info?.DownloadUrl ?? string.Empty, info?.ShouldForceUpdate ?? false)
+    {
+    }
+
+    public UpdateVersionDialogView() : this(string.Empty, string.Empty, false)
     {
     }
 
@@ -31,7 +35,7 @@ public partial class UpdateVersionDialogView : WindowDialogControl
             return;
         }
 
-        IxmeZa.Core.Helpers.LogHelper.Information("Attempting to update to the latest version.", nameof(OnConfirmClick));
+        ZalvaviaVPNLite.Core.Helpers.LogHelper.Information("Attempting to update to the latest version.", nameof(OnConfirmClick));
         Task.Run(() =>
         {
             // The download is started back on the UI thread, so the view model can touch bound

@@ -1,7 +1,7 @@
 using Avalonia.Controls.Notifications;
 using Avalonia.Threading;
-using IxmeZa.Core.Extensions;
-using IxmeZa.Core.Managers;
+using ZalvaviaVPNLite.Core.Extensions;
+using ZalvaviaVPNLite.Core.Managers;
 using Microsoft.Extensions.Options;
 using DravaTix.Desktop.Enums;
 using DravaTix.Desktop.Options;

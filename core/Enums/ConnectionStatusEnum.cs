@@ -1,0 +1,9 @@
+namespace ZalvaviaVPNLite.Core.Enums;
+
+public enum ConnectionStatusEnum
+{
+    Disconnected,
+    Connecting,
+    Connected,
+    Disconnecting
+}

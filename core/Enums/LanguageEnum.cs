@@ -1,0 +1,7 @@
+namespace ZalvaviaVPNLite.Core.Enums;
+
+public enum LanguageEnum
+{
+    CHS = 0,
+    EN
+}

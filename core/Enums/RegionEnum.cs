@@ -1,0 +1,8 @@
+namespace ZalvaviaVPNLite.Core.Enums;
+
+public enum RegionEnum
+{
+    None,
+    China,
+    Overseas
+}

@@ -1,0 +1,6 @@
+namespace ZalvaviaVPNLite.Core.Managers;
+
+public interface IUserManager
+{
+    Task<UserManager.VipDurationInfo> GetRemainingVipDurationAsync();
+}
