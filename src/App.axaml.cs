@@ -35,6 +35,8 @@ namespace DravaTix.Desktop;
 
 public partial class App : Application
 {
+    public IServiceProvider? Services { get; private set; }
+
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);
@@ -56,7 +58,7 @@ public partial class App : Application
     public MainWindow Start(string[] args)
     {
         RxApp.MainThreadScheduler = new SynchronizationContextScheduler(SynchronizationContext.Current!);
-        var services = BuildServices(args);
+        var services = Services = BuildServices(args);
         var appViewModel = services.GetRequiredService<AppViewModel>();
         DataContext = appViewModel;
         RequestedThemeVariant = ThemePage.GetTheme(appViewModel.AppId);

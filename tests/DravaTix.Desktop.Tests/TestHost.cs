@@ -1,7 +1,14 @@
 using ApiServer;
 using Avalonia;
 using Avalonia.Headless;
+using Avalonia.Controls;
+using Avalonia.Controls.Notifications;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
+using DravaTix.Desktop.Localizations;
+using DravaTix.Desktop.ViewModels;
+using DravaTix.Desktop.Views;
+using ZalvaviaVPNLite.Core.Managers;
 using DravaTix.Desktop.Tests;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -17,6 +24,7 @@ namespace DravaTix.Desktop.Tests;
 public sealed class TestHost : IAsyncDisposable
 {
     private readonly WebApplication _server;
+    private MainWindow? _window;
 
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
@@ -46,8 +54,42 @@ public sealed class TestHost : IAsyncDisposable
     /// <summary>
     /// The app's container, with its base URL on the stand-in and its settings in a fresh folder.
     /// </summary>
-    public IServiceProvider BuildServices(params string[] args) =>
-        App.BuildServices([$"--Core:ProductionBaseurls=[\"{BaseUrl}\"]", $"--Core:SettingsFolder={SettingsFolder}", .. args]);
+    public IServiceProvider BuildServices() => App.BuildServices(Args);
+
+    private string[] Args => [$"--Core:ProductionBaseurls=[\"{BaseUrl}\"]", $"--Core:SettingsFolder={SettingsFolder}"];
+
+    /// <summary>
+    /// Starts the app as Program does and shows its window.
+    /// </summary>
+    public (IServiceProvider Services, MainWindow Window) StartApp()
+    {
+        var app = (App)Application.Current!;
+        var window = _window = app.Start(Args);
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return (app.Services!, window);
+    }
+
+    /// <summary>
+    /// The app started and signed in by registering, as a user does.
+    /// </summary>
+    public async Task<(IServiceProvider Services, MainWindow Window)> StartSignedIn()
+    {
+        var (services, window) = StartApp();
+        var register = Get<RegisterViewModel>(services);
+        register.Password = register.ConfirmPassword = "password1";
+        await register.OnRegisterClicked();
+        Assert.True(Get<IStateManager>(services).UserState.IsAuthenticated);
+        return (services, window);
+    }
+
+    /// <summary>
+    /// The text of the notification on screen.
+    /// </summary>
+    public static string? Notice(Window window) =>
+        (window.GetVisualDescendants().OfType<NotificationCard>().LastOrDefault()?.Content as INotification)?.Message;
+
+    public static string Text(string key) => LocalizationManager.GetLocalizedString(key);
 
     public static T Get<T>(IServiceProvider services) where T : notnull => services.GetRequiredService<T>();
 
@@ -67,7 +109,9 @@ public sealed class TestHost : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        // The app's window closes too, so each test has the only dialog host.
+        _window?.Close();
         await _server.DisposeAsync();
-        Directory.Delete(SettingsFolder, true);
+        if (Directory.Exists(SettingsFolder)) Directory.Delete(SettingsFolder, true);
     }
 }
