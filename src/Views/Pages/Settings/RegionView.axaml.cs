@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace DravaTix.Desktop.Views.Pages.Settings;
+
+public partial class RegionView : UserControl
+{
+    public RegionView()
+    {
+        InitializeComponent();
+    }
+}
