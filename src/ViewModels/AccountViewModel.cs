@@ -23,6 +23,7 @@ public class AccountViewModel : AuthenticatedPageViewModel
     public AccountViewModel(IStateManager stateManager, IWindowState windowState) : base(PageName.Account, stateManager, windowState)
     {
         _stateManager = stateManager ?? throw new ArgumentNullException(nameof(stateManager));
+        GoToEmailCommand = ReactiveCommand.Create(GoToEmail);
 
         // Re-runs on every email change; posting to the UI thread keeps property changes off the
         // thread that raised the change.

@@ -175,7 +175,7 @@ public class JobTests
         var user = Get<IStateManager>(services).UserState.User;
         await WaitFor(() => account.EmailView == Text("PageEmail_Text"));
 
-        account.GoToEmail();
+        account.GoToEmailCommand.Execute(null);
         Assert.Equal(PageName.Email, windowState.CurrentPage);
 
         windowState.SetCurrentPage(PageName.Account);
@@ -183,7 +183,7 @@ public class JobTests
         user.IsEmailVerified = true;
         await WaitFor(() => account.IsEnabledVerify);
         Assert.Equal($"{Text("AccountEmail_Text")}: user@mail.example", account.EmailView);
-        account.GoToEmail();
+        account.GoToEmailCommand.Execute(null);
         Assert.Equal(PageName.Account, windowState.CurrentPage);
     }
 
