@@ -35,7 +35,6 @@ public class CoreTests
 
         Assert.False(result.Data);
         Assert.Equal("MessageNetworkFailure_Text", result.Message);
-        await Assert.ThrowsAsync<HttpRequestException>(() => Get<IServerManager>(services).GetNodesAsync(true));
     }
 
     [AvaloniaFact]

@@ -77,7 +77,7 @@ public class JobTests
 
         await apiStatus.CopyStatusAsync(window);
         var copied = await window.Clipboard!.TryGetTextAsync();
-        Assert.Contains($"{apiStatus.APINametxt}", copied);
+        Assert.StartsWith(apiStatus.APINametxt, copied);
         Assert.Contains("OK", copied!.Split('\n')[1]);
     }
 

@@ -80,7 +80,7 @@ public class RuleTests
         Assert.Equal(Text("MessageUserRegisterFailure_Text"), await Register("   "));
         Assert.Equal(Text("MessageUserRegisterPassContainsSpace_Text"), await Register("pass word1"));
         Assert.Equal(Text("MessageUserRegisterPassInvalidLength_Text"), await Register("passwd7"));
-        Assert.Equal(Text("MessageUserRegisterPassInvalidLength_Text"), await Register("password-is-17ch"+"x"));
+        Assert.Equal(Text("MessageUserRegisterPassInvalidLength_Text"), await Register("password-is-17chx"));
         Assert.Equal(Text("MessageUserRegisterSuccess_Text"), await Register("password-is-16ch"));
     }
 }
