@@ -105,15 +105,15 @@ public partial class App : Application
         services.AddSingleton<AppViewModel>();
         services.AddSingleton<ConnectViewModel>();
         services.AddSingleton<VipDurationViewModel>();
-        services.AddSingleton<RegisterViewModel>();
-        services.AddSingleton<ServerViewModel>();
+        services.AddTransient<RegisterViewModel>();
+        services.AddTransient<ServerViewModel>();
         services.AddSingleton(provider => new Lazy<ServerViewModel>(provider.GetRequiredService<ServerViewModel>));
-        services.AddSingleton<ProfileViewModel>();
-        services.AddSingleton<AccountViewModel>();
-        services.AddSingleton<VerifyEmailViewModel>();
-        services.AddSingleton<SettingsViewModel>();
-        services.AddSingleton<RegionViewModel>();
-        services.AddSingleton<APIStatusViewModel>();
+        services.AddTransient<ProfileViewModel>();
+        services.AddTransient<AccountViewModel>();
+        services.AddTransient<VerifyEmailViewModel>();
+        services.AddTransient<SettingsViewModel>();
+        services.AddTransient<RegionViewModel>();
+        services.AddTransient<APIStatusViewModel>();
 
         var provider = builder.Build().Services;
         provider.GetRequiredService<IAppManager>().LoadSettings();

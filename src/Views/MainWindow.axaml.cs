@@ -43,8 +43,6 @@ public partial class MainWindow : Window
         DataContext = services.GetRequiredService<AppViewModel>();
         VipDurationPanel.DataContext = services.GetRequiredService<VipDurationViewModel>();
         services.GetRequiredService<INotificationService>().SetNotificationManager(this);
-        // A forced update can't be dismissed by clicking away.
-        services.GetRequiredService<SettingsViewModel>().PreventCloseDialog += (_, _) => Dialog.CloseOnClickAway = false;
 
         _windowState.PropertyChanged += (_, e) => Dispatcher.UIThread.Post(() =>
         {
@@ -55,9 +53,14 @@ public partial class MainWindow : Window
 
     private void ShowPage(PageName? page)
     {
-        PageHost.Content = page is { } name && PageViewModels.TryGetValue(name, out var type)
+        // The page table's view models are transient, so each visit builds the page anew.
+        var viewModel = page is { } name && PageViewModels.TryGetValue(name, out var type)
             ? _services.GetRequiredService(type)
             : null;
+        // A forced update can't be dismissed by clicking away.
+        if (viewModel is SettingsViewModel settings)
+            settings.PreventCloseDialog += (_, _) => Dialog.CloseOnClickAway = false;
+        PageHost.Content = viewModel;
     }
 
     private void ShowOrHide()

@@ -38,7 +38,7 @@ public class JobTests
     {
         await using var host = await StartAsync();
         var (services, window) = host.StartApp();
-        var register = Get<RegisterViewModel>(services);
+        var register = Shown<RegisterViewModel>(window);
         register.Password = "password1";
         register.ConfirmPassword = "password2";
 
@@ -52,8 +52,8 @@ public class JobTests
     public async Task ChoosingTheOtherLanguageRelabelsTheRegisterPageAndSavesIt()
     {
         await using var host = await StartAsync();
-        var (services, _) = host.StartApp();
-        var register = Get<RegisterViewModel>(services);
+        var (services, window) = host.StartApp();
+        var register = Shown<RegisterViewModel>(window);
         Assert.Equal("注册", register.SignUpText);
 
         register.ToggleLanguage();
@@ -68,7 +68,7 @@ public class JobTests
     {
         await using var host = await StartAsync();
         var (services, window) = host.StartApp();
-        var apiStatus = Get<APIStatusViewModel>(services);
+        var apiStatus = Show<APIStatusViewModel>(services, window, PageName.APIStatus);
 
         await WaitFor(() => apiStatus.ApiStatusList.Count == 1);
         var row = apiStatus.ApiStatusList[0];
@@ -86,7 +86,7 @@ public class JobTests
     {
         await using var host = await StartAsync();
         var (services, window) = await host.StartSignedIn();
-        var server = Get<ServerViewModel>(services);
+        var server = Shown<ServerViewModel>(window);
         var serverState = Get<IServerState>(services);
         await WaitFor(() => server.CurrentSelectedNode is { IsSmartConnect: true });
         Assert.Equal("Smart Connect", serverState.Nodes[0].Name);
@@ -111,10 +111,10 @@ public class JobTests
     public async Task AnUnreachableBackendGivesTheFailureNoticeOnRefresh()
     {
         await using var host = await StartAsync();
-        var (services, window) = host.StartApp();
+        var (services, window) = await host.StartSignedIn();
         await host.DisposeAsync();
 
-        await Get<ServerViewModel>(services).RefreshNodesAsync();
+        await Shown<ServerViewModel>(window).RefreshNodesAsync();
 
         Assert.Equal(Text("MessageNetworkFailure_Text"), Notice(window));
     }
@@ -123,11 +123,10 @@ public class JobTests
     public async Task ChoosingARegionSavesItAndReloadsItsNodesOnTheServerPage()
     {
         await using var host = await StartAsync();
-        var (services, _) = await host.StartSignedIn();
+        var (services, window) = await host.StartSignedIn();
         var serverState = Get<IServerState>(services);
         await WaitFor(() => serverState.Nodes.Any(node => node.Country == "Germany"));
-        var region = Get<RegionViewModel>(services);
-        Get<IWindowState>(services).SetCurrentPage(PageName.Region);
+        var region = Show<RegionViewModel>(services, window, PageName.Region);
 
         region.SelectedRegionRule = region.RegionRules.First(rule => rule.Value == (int)RegionEnum.China);
 
@@ -143,7 +142,7 @@ public class JobTests
     {
         await using var host = await StartAsync();
         var (services, window) = await host.StartSignedIn();
-        var profile = Get<ProfileViewModel>(services);
+        var profile = Show<ProfileViewModel>(services, window, PageName.Profile);
         var windowState = Get<IWindowState>(services);
         var userState = Get<IStateManager>(services).UserState;
 
@@ -153,7 +152,7 @@ public class JobTests
         await profile.EnableTun();
         Assert.True(AppState.IsTunEnabled && Get<TunAdapter>(services).IsInstalled);
         Assert.Equal(PageName.Server, windowState.CurrentPage);
-        windowState.SetCurrentPage(PageName.Profile);
+        profile = Show<ProfileViewModel>(services, window, PageName.Profile);
         profile.DisableTun();
         Assert.False(AppState.IsTunEnabled);
         Assert.Equal(PageName.Server, windowState.CurrentPage);
@@ -166,11 +165,24 @@ public class JobTests
     }
 
     [AvaloniaFact]
+    public async Task BackAfterSigningOutStaysOnTheRegisterPage()
+    {
+        await using var host = await StartAsync();
+        var (services, window) = await host.StartSignedIn();
+        await Show<ProfileViewModel>(services, window, PageName.Profile).OnSignOutClicked();
+
+        Click(window, Text("Back_Text"));
+
+        Assert.IsType<RegisterViewModel>(Shown<object>(window));
+        Assert.Equal(PageName.Login, Get<IWindowState>(services).CurrentPage);
+    }
+
+    [AvaloniaFact]
     public async Task AccountShowsAVerifiedEmailAndOtherwiseLeadsToVerifyIt()
     {
         await using var host = await StartAsync();
-        var (services, _) = await host.StartSignedIn();
-        var account = Get<AccountViewModel>(services);
+        var (services, window) = await host.StartSignedIn();
+        var account = Show<AccountViewModel>(services, window, PageName.Account);
         var windowState = Get<IWindowState>(services);
         var user = Get<IStateManager>(services).UserState.User;
         await WaitFor(() => account.EmailView == Text("PageEmail_Text"));
@@ -178,7 +190,7 @@ public class JobTests
         account.GoToEmailCommand.Execute(null);
         Assert.Equal(PageName.Email, windowState.CurrentPage);
 
-        windowState.SetCurrentPage(PageName.Account);
+        account = Show<AccountViewModel>(services, window, PageName.Account);
         user.Email = "user@mail.example";
         user.IsEmailVerified = true;
         await WaitFor(() => account.IsEnabledVerify);
@@ -192,7 +204,7 @@ public class JobTests
     {
         await using var host = await StartAsync();
         var (services, window) = await host.StartSignedIn();
-        var verifyEmail = Get<VerifyEmailViewModel>(services);
+        var verifyEmail = Show<VerifyEmailViewModel>(services, window, PageName.Email);
         var userState = Get<IStateManager>(services).UserState;
 
         verifyEmail.Email = "user@mail";
@@ -212,7 +224,7 @@ public class JobTests
         await using var host = await StartAsync();
         var (services, window) = await host.StartSignedIn();
 
-        await Get<SettingsViewModel>(services).CheckForVersionUpdateAsync();
+        await Show<SettingsViewModel>(services, window, PageName.Settings).CheckForVersionUpdateAsync();
 
         Assert.Equal(Text("MessageVersionUpToDate_Text"), Notice(window));
     }
@@ -223,7 +235,7 @@ public class JobTests
         await using var host = await StartAsync("--CheckVersion:NewestVersion=2.0.0", "--CheckVersion:LowestSupportedVersion=2.0.0");
         var (services, window) = await host.StartSignedIn();
 
-        await Get<SettingsViewModel>(services).CheckForVersionUpdateAsync();
+        await Show<SettingsViewModel>(services, window, PageName.Settings).CheckForVersionUpdateAsync();
 
         await WaitFor(() => DialogHost.IsDialogOpen("Window"));
         var dialog = (UpdateVersionDialogViewModel)((Control)DialogHost.GetDialogSession("Window")!.Content!).DataContext!;

@@ -16,8 +16,8 @@ public class RuleTests
     public async Task ARefreshKeepsASelectedCountryThatStaysAndOtherwiseFallsBackToSmartConnect()
     {
         await using var host = await StartAsync();
-        var (services, _) = await host.StartSignedIn();
-        var server = Get<ServerViewModel>(services);
+        var (services, window) = await host.StartSignedIn();
+        var server = Shown<ServerViewModel>(window);
         var stateManager = Get<IStateManager>(services);
         var serverState = stateManager.ServerState;
         await WaitFor(() => server.CurrentSelectedNode is { IsSmartConnect: true });
@@ -69,7 +69,7 @@ public class RuleTests
     {
         await using var host = await StartAsync();
         var (services, window) = host.StartApp();
-        var register = Get<RegisterViewModel>(services);
+        var register = Shown<RegisterViewModel>(window);
         async Task<string?> Register(string password)
         {
             register.Password = register.ConfirmPassword = password;

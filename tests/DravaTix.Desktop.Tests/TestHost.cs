@@ -3,9 +3,12 @@ using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Controls;
 using Avalonia.Controls.Notifications;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using DravaTix.Desktop.Enums;
 using DravaTix.Desktop.Localizations;
+using DravaTix.Desktop.States;
 using DravaTix.Desktop.ViewModels;
 using DravaTix.Desktop.Views;
 using ZalvaviaVPNLite.Core.Managers;
@@ -76,7 +79,7 @@ public sealed class TestHost : IAsyncDisposable
     public async Task<(IServiceProvider Services, MainWindow Window)> StartSignedIn()
     {
         var (services, window) = StartApp();
-        var register = Get<RegisterViewModel>(services);
+        var register = Shown<RegisterViewModel>(window);
         register.Password = register.ConfirmPassword = "password1";
         await register.OnRegisterClicked();
         Assert.True(Get<IStateManager>(services).UserState.IsAuthenticated);
@@ -88,6 +91,31 @@ public sealed class TestHost : IAsyncDisposable
     /// </summary>
     public static string? Notice(Window window) =>
         (window.GetVisualDescendants().OfType<NotificationCard>().LastOrDefault()?.Content as INotification)?.Message;
+
+    /// <summary>
+    /// The view model of the page the window shows.
+    /// </summary>
+    public static T Shown<T>(Window window)
+    {
+        Dispatcher.UIThread.RunJobs();
+        return (T)window.FindControl<ContentControl>("PageHost")!.Content!;
+    }
+
+    /// <summary>
+    /// Opens the page as the app does and returns the view model the window shows.
+    /// </summary>
+    public static T Show<T>(IServiceProvider services, Window window, PageName page)
+    {
+        Get<IWindowState>(services).SetCurrentPage(page);
+        return Shown<T>(window);
+    }
+
+    /// <summary>
+    /// Clicks the window's button that shows the text.
+    /// </summary>
+    public static void Click(Window window, string text) =>
+        window.GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, text))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     public static string Text(string key) => LocalizationManager.GetLocalizedString(key);
 
