@@ -6,6 +6,9 @@ using DravaTix.Desktop.Views.Dialogs;
 using System;
 using ZalvaviaVPNLite.Core.Constants;
 using Microsoft.Extensions.Options;
+using Avalonia.Threading;
+using DravaTix.Desktop.Localizations;
+using ReactiveUI;
 
 
 namespace DravaTix.Desktop.ViewModels;
@@ -14,6 +17,13 @@ public class AppViewModel : ViewModelBase
 {
     private readonly IWindowState _windowState;
     private readonly AppSettings _appSettings;
+    private string _backText = string.Empty;
+    private string _serverText = string.Empty;
+    private string _profileText = string.Empty;
+    private string _trayRestoreText = string.Empty;
+    private string _trayMinimizeText = string.Empty;
+    private string _smartConnectText = string.Empty;
+    private string _exitText = string.Empty;
 
     public IStateManager StateManager { get; }
 
@@ -24,9 +34,67 @@ public class AppViewModel : ViewModelBase
         StateManager = stateManager ?? throw new ArgumentNullException(nameof(stateManager));
 
         _appSettings = appSettingsOptions.Value;
+
+        // The window's buttons and the tray menu stay on screen, so their texts follow the language.
+        this.WhenAnyValue(vm => vm.StateManager.SettingState.Language)
+            .Subscribe(_ => { Dispatcher.UIThread.Post(UpdateTexts); });
+        UpdateTexts();
     }
 
     public string AppId => _appSettings.AppId;
+
+    public string BackText
+    {
+        get => _backText;
+        set => this.RaiseAndSetIfChanged(ref _backText, value);
+    }
+
+    public string ServerText
+    {
+        get => _serverText;
+        set => this.RaiseAndSetIfChanged(ref _serverText, value);
+    }
+
+    public string ProfileText
+    {
+        get => _profileText;
+        set => this.RaiseAndSetIfChanged(ref _profileText, value);
+    }
+
+    public string TrayRestoreText
+    {
+        get => _trayRestoreText;
+        set => this.RaiseAndSetIfChanged(ref _trayRestoreText, value);
+    }
+
+    public string TrayMinimizeText
+    {
+        get => _trayMinimizeText;
+        set => this.RaiseAndSetIfChanged(ref _trayMinimizeText, value);
+    }
+
+    public string SmartConnectText
+    {
+        get => _smartConnectText;
+        set => this.RaiseAndSetIfChanged(ref _smartConnectText, value);
+    }
+
+    public string ExitText
+    {
+        get => _exitText;
+        set => this.RaiseAndSetIfChanged(ref _exitText, value);
+    }
+
+    private void UpdateTexts()
+    {
+        BackText = LocalizationManager.GetLocalizedString("Back_Text");
+        ServerText = LocalizationManager.GetLocalizedString("ServerTitleBar_Text");
+        ProfileText = LocalizationManager.GetLocalizedString("PageProfile_Text");
+        TrayRestoreText = LocalizationManager.GetLocalizedString("TrayRestore_Text");
+        TrayMinimizeText = LocalizationManager.GetLocalizedString("TrayMinimize_Text");
+        SmartConnectText = LocalizationManager.GetLocalizedString("SmartConnect_Text");
+        ExitText = LocalizationManager.GetLocalizedString("Exit_Text");
+    }
 
     /// <summary>
     /// Clicking the tray icon behaves exactly like the restore menu item.

@@ -99,6 +99,10 @@ var localizedLanguages =
 
     private string _signInText = string.Empty;
 
+    private string _languageText = string.Empty;
+
+    private string _checkAPIStatusText = string.Empty;
+
     private string _regiontxt = string.Empty;
 
     private string _regionInfotxt = string.Empty;
@@ -236,6 +240,18 @@ var localizedLanguages =
     {
         get => _signInText;
         set => this.RaiseAndSetIfChanged(ref _signInText, value);
+    }
+
+    public string LanguageText
+    {
+        get => _languageText;
+        set => this.RaiseAndSetIfChanged(ref _languageText, value);
+    }
+
+    public string CheckAPIStatusText
+    {
+        get => _checkAPIStatusText;
+        set => this.RaiseAndSetIfChanged(ref _checkAPIStatusText, value);
     }
 
     public string Regiontxt
@@ -425,6 +441,8 @@ var localizedLanguages =
         SignUpText = LocalizationManager.GetLocalizedString("SignUp_Text");
         AlreadyHaveAccountText = LocalizationManager.GetLocalizedString("AlreadyHaveAccount_Text");
         SignInText = LocalizationManager.GetLocalizedString("SignIn_Text");
+        LanguageText = LocalizationManager.GetLocalizedString("Language_Text");
+        CheckAPIStatusText = LocalizationManager.GetLocalizedString("CheckAPIStatus_Text");
 
         // The app name comes from the converter, and an empty string is used when the converter
         // returns null.

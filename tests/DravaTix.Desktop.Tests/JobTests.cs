@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input.Platform;
+using Avalonia.VisualTree;
 using DialogHostAvalonia;
 using DravaTix.Desktop.Enums;
 using DravaTix.Desktop.States;
@@ -60,6 +61,9 @@ public class JobTests
 
         await WaitFor(() => register.SignUpText == "Sign up");
         Assert.EndsWith("language-en.svg", register.LanguageIconPath);
+        var buttons = window.GetVisualDescendants().OfType<Button>().Select(button => button.Content).ToList();
+        Assert.Contains("Back", buttons);
+        Assert.Contains("Check API status", buttons);
         Assert.Equal(LanguageEnum.EN, Get<IStateManager>(host.BuildServices()).SettingState.Language);
     }
 

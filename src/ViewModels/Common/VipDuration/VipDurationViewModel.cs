@@ -61,6 +61,8 @@ public class VipDurationViewModel : ViewModelBase
 
     private string _vipExtendLabel = string.Empty;
 
+    private string _vipExpiredText = string.Empty;
+
     public VipDurationViewModel(
         IStateManager stateManager,
         IUserManager userManager,
@@ -192,6 +194,12 @@ public class VipDurationViewModel : ViewModelBase
     {
         get => _vipExtendLabel;
         set => this.RaiseAndSetIfChanged(ref _vipExtendLabel, value);
+    }
+
+    public string VipExpiredText
+    {
+        get => _vipExpiredText;
+        set => this.RaiseAndSetIfChanged(ref _vipExpiredText, value);
     }
 
     public Task OnOpenPurchasePage()
@@ -473,5 +481,6 @@ public class VipDurationViewModel : ViewModelBase
         VIPExtendLabel = _stateManager.UserState?.User?.IsNew == true
             ? LocalizationManager.GetLocalizedString("BuyVipLabel_Text")
             : LocalizationManager.GetLocalizedString("VipExtendLabel_Text");
+        VipExpiredText = LocalizationManager.GetLocalizedString("VipExpired_Text");
     }
 }
