@@ -150,8 +150,8 @@ var localizedLanguages =
         {
             // Writes are ignored while UpdateRegisterTexts swaps the Languages collection. This
             // stops the list control from pushing a transient selection back into the settings.
-            // Writes are also ignored whenever the current selection is null.
-            if (_isUpdatingLanguages || _selectedLanguage == null) return;
+            // A null selection, such as a deselect, is ignored too.
+            if (_isUpdatingLanguages || value == null) return;
             
             this.RaiseAndSetIfChanged(ref _selectedLanguage, value);
             this.RaisePropertyChanged(nameof(LanguageIconPath));
@@ -465,6 +465,9 @@ var localizedLanguages =
         lang => new ListBoxItemData((int)lang, LocalizationManager.GetLocalizedString(lang.GetTranslationKey()))));
 
         Languages = localizedLanguages;
+        // The selection moves to the new item of the same language, so the list still shows it.
+        _selectedLanguage = Languages.FirstOrDefault(lang => lang.Value == currentLang) ?? _selectedLanguage;
+        this.RaisePropertyChanged(nameof(SelectedLanguage));
         _isUpdatingLanguages = false;
     }
 

@@ -57,6 +57,7 @@ public class JobTests
         var register = Shown<RegisterViewModel>(window);
         Assert.Equal("注册", register.SignUpText);
 
+        register.SelectedLanguage = null!;
         register.ToggleLanguage();
 
         await WaitFor(() => register.SignUpText == "Sign up");
@@ -220,6 +221,10 @@ public class JobTests
         Assert.Equal(Text("MessageSendEmailSuccess_Text"), Notice(window));
         Assert.Equal("user@mail.example", host.Store.GetEmail(userState.Token!));
         Assert.Equal("user@mail.example", userState.User.Email);
+        Assert.IsType<VerifyEmailViewModel>(Shown<object>(window));
+
+        userState.User.IsEmailVerified = true;
+        await WaitFor(() => Get<IWindowState>(services).CurrentPage == PageName.Account);
     }
 
     [AvaloniaFact]

@@ -38,12 +38,12 @@ public class VerifyEmailViewModel : SettingPageViewModel
         _notificationService = notificationService ?? throw new ArgumentNullException(nameof(notificationService));
 
         // If email changed to verified, navigate back to Account
-        this.WhenAnyValue(vm => vm._stateManager.UserState.User.Email).Subscribe(
-                             email =>
+        this.WhenAnyValue(vm => vm._stateManager.UserState.User.Email, vm => vm._stateManager.UserState.User.IsEmailVerified).Subscribe(
+                             _ =>
                              {
-                                 // The subscription fires on the first value and on every Email
-                                 // change. Navigation is posted to the UI thread and only happens
-                                 // while Email is the current page.
+                                 // The subscription fires on the first value and on every Email or
+                                 // IsEmailVerified change. Navigation is posted to the UI thread and
+                                 // only happens while Email is the current page.
                                  Dispatcher.UIThread.Post(() =>
                                  {
                                      if (_stateManager.UserState.User.IsEmailVerified)
