@@ -81,7 +81,8 @@ public class ServerViewModel : AuthenticatedPageViewModel
                 {
                     NodeCountryExpansion(node.Country);
                 }
-                CurrentSelectedNode = node;
+                // The field is set directly: the setter would mark this change as a user choice.
+                this.RaiseAndSetIfChanged(ref _currentSelectedNode, node, nameof(CurrentSelectedNode));
             });
         });
 
@@ -118,12 +119,25 @@ public class ServerViewModel : AuthenticatedPageViewModel
 
         if (!StateManager.ServerState.SuppressAutoLoadOnce && StateManager.UserState.IsAuthenticated)
         {
-            // Loading runs off the UI thread. The suppress flag is set only after the load
-            // completes, so later instances built afterwards skip the automatic load.
-            _ = Task.Run(async () =>
+            // Loading runs on the UI thread, which owns the bound list. The suppress flag is set only
+            // after the load completes, so later instances built afterwards skip the automatic load;
+            // after a failure the next instance tries again.
+            _ = Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(async () =>
             {
-                await LoadNodesAsync(false);
-                StateManager.ServerState.SuppressAutoLoadOnce = true;
+                try
+                {
+                    await LoadNodesAsync(false);
+                    StateManager.ServerState.SuppressAutoLoadOnce = true;
+                }
+                catch (HttpRequestException httpEx) when (httpEx.InnerException is SocketException)
+                {
+                    LogHelper.Error("Failed to fetch nodes...");
+                    _notificationService.Notify("MessageNetworkFailure_Text", NotificationType.Error);
+                }
+                catch (Exception)
+                {
+                    LogHelper.Error("Failed to fetch nodes...");
+                }
             });
         }
     }
@@ -419,8 +433,10 @@ public class ServerViewModel : AuthenticatedPageViewModel
     private async Task PingNodesAsync()
     {
         // 一次性测速
+        // The first row of a country is its country row; its server rows and a second (VIP) row of
+        // the same country are left out, since latency is kept per country.
         var nodeDict = StateManager.ServerState.Nodes.Where(node => !node.IsSmartConnect)
-            .ToDictionary(node => node.Country ?? "Unknown", node => node);
+            .DistinctBy(node => node.Country ?? "Unknown").ToDictionary(node => node.Country ?? "Unknown", node => node);
         var servers = nodeDict.SelectMany(node => node.Value.Servers).ToList();
         var psxml = _serverManager.GenerateSpeedTestConfigJson(servers);
         var processId = _processManager.StartXrayProcessWithJson(psxml);
@@ -437,12 +453,17 @@ public class ServerViewModel : AuthenticatedPageViewModel
             {
                 // Each latency check is cancelled after 10000 ms.
                 CancellationTokenSource cts = new(10000);
-                _pingCancellationTokens.Add(cts);
+                lock (_lock)
+                {
+                    _pingCancellationTokens.Add(cts);
+                }
 
                 var latency = await _latencyChecker.CheckRealDelayAsync(server, new Server(delayTestUrl), cts);
 
                 lock (_lock)
                 {
+                    _pingCancellationTokens.Remove(cts);
+                    cts.Dispose();
                     // Only the lowest positive latency per country is kept. Null or -1 means no
                     // result yet. For example, with a stored 120, a new 80 replaces it, while 150
                     // or 0 is ignored. The lock keeps concurrent checks from interleaving this
@@ -483,9 +504,12 @@ public class ServerViewModel : AuthenticatedPageViewModel
 
     public void CleanUp()
     {
-        // This cancels every latency check started so far. The token sources are kept in the list
-        // after cancellation.
-        _pingCancellationTokens.ForEach(token => token.CancelAsync());
+        // This cancels every latency check still running. Each token source leaves the list when
+        // its check ends.
+        lock (_lock)
+        {
+            _pingCancellationTokens.ForEach(token => token.CancelAsync());
+        }
     }
     
     /// <summary>

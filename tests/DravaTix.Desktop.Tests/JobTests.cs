@@ -1,6 +1,8 @@
+using System.ComponentModel;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input.Platform;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using DialogHostAvalonia;
 using DravaTix.Desktop.Enums;
@@ -90,11 +92,14 @@ public class JobTests
     public async Task TheServerListLoadsRefreshesAndExpandsOneCountryAtATime()
     {
         await using var host = await StartAsync();
-        var (services, window) = await host.StartSignedIn();
+        var changedOffTheUiThread = false;
+        var (services, window) = await host.StartSignedIn(services => ((INotifyPropertyChanged)Get<IServerState>(services))
+            .PropertyChanged += (_, _) => changedOffTheUiThread |= !Dispatcher.UIThread.CheckAccess());
         var server = Shown<ServerViewModel>(window);
         var serverState = Get<IServerState>(services);
         await WaitFor(() => server.CurrentSelectedNode is { IsSmartConnect: true });
         Assert.Equal("Smart Connect", serverState.Nodes[0].Name);
+        Assert.False(changedOffTheUiThread);
 
         await server.RefreshNodesAsync();
         Assert.Equal(Text("MessageRefreshNodesSuccess_Text"), Notice(window));

@@ -74,11 +74,13 @@ public sealed class TestHost : IAsyncDisposable
     }
 
     /// <summary>
-    /// The app started and signed in by registering, as a user does.
+    /// The app started and signed in by registering, as a user does; beforeSigningIn sees the
+    /// services first.
     /// </summary>
-    public async Task<(IServiceProvider Services, MainWindow Window)> StartSignedIn()
+    public async Task<(IServiceProvider Services, MainWindow Window)> StartSignedIn(Action<IServiceProvider>? beforeSigningIn = null)
     {
         var (services, window) = StartApp();
+        beforeSigningIn?.Invoke(services);
         var register = Shown<RegisterViewModel>(window);
         register.Password = register.ConfirmPassword = "password1";
         await register.OnRegisterClicked();
