@@ -96,7 +96,7 @@ public class APIStatusViewModel : PageViewModel
         }
 
         // Proxy is bypassed so the timings reflect direct connections to each server.
-        var handler = new SocketsHttpHandler { UseProxy = false };
+        using var handler = new SocketsHttpHandler { UseProxy = false };
 
         if (_stateManager.AppState.Environment == CoreConstants.EnvironmentTypeEnum.Production)
         {
@@ -112,7 +112,7 @@ public class APIStatusViewModel : PageViewModel
             };
         }
 
-        var client = new HttpClient(handler);
+        using var client = new HttpClient(handler);
 
 
         ApiStatusList.Clear();
@@ -159,7 +159,7 @@ public class APIStatusViewModel : PageViewModel
 
                 // A success code with a blank body is reported as EMPTY, overriding the status
                 // code text.
-                if (string.IsNullOrWhiteSpace(await response.Content.ReadAsStringAsync()))
+                if (response.IsSuccessStatusCode && string.IsNullOrWhiteSpace(await response.Content.ReadAsStringAsync()))
                     Getstatus = "EMPTY";
             }
             catch (Exception ex)
@@ -202,7 +202,7 @@ public class APIStatusViewModel : PageViewModel
                 Poststatus = response.StatusCode.ToString();
                 PostSpeed = sw2.ElapsedMilliseconds;
 
-                if (string.IsNullOrWhiteSpace(await response.Content.ReadAsStringAsync()))
+                if (response.IsSuccessStatusCode && string.IsNullOrWhiteSpace(await response.Content.ReadAsStringAsync()))
                     Poststatus = "EMPTY";
             }
             catch (Exception ex)

@@ -226,14 +226,15 @@ public class ProfileViewModel : AuthenticatedPageViewModel
     }
 
     /// <summary>
-    /// This event hides the base PropertyChanged; bindings that listen through the base type do not
-    /// receive IsAppTunEnabled changes raised here.
+    /// This event hides the base PropertyChanged; OnPropertyChanged raises both, so bindings that
+    /// listen through the base type receive IsAppTunEnabled changes too.
     /// </summary>
     public new event PropertyChangedEventHandler? PropertyChanged;
 
     protected void OnPropertyChanged(string propertyName)
     {
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        this.RaisePropertyChanged(propertyName);
     }
 
     public async Task EnableTun()
@@ -263,9 +264,9 @@ public class ProfileViewModel : AuthenticatedPageViewModel
                 WindowState.SetCurrentPage(PageName.Server);
             }
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            throw new Exception();
+            throw;
         }
     }
 

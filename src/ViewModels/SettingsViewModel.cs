@@ -77,7 +77,7 @@ public class SettingsViewModel : AuthenticatedPageViewModel
     }
 
     /// <summary>
-    /// "Up to date" is sent with the Error notification type. When an update exists, the dialog is
+    /// "Up to date" is sent as a success notice. When an update exists, the dialog is
     /// posted to the UI thread and this method returns without waiting for the dialog to close.
     /// </summary>
     public async Task CheckForVersionUpdateAsync()
@@ -86,7 +86,7 @@ public class SettingsViewModel : AuthenticatedPageViewModel
 
         if (!versionInfo.HasUpdate)
         {
-            _notificationService.Notify("MessageVersionUpToDate_Text", NotificationType.Error);
+            _notificationService.Notify("MessageVersionUpToDate_Text", NotificationType.Success);
             return;
         }
 
