@@ -140,7 +140,7 @@ public class APIStatusViewModel : PageViewModel
                 // routes them as normal API calls.
                 if (_stateManager.AppState.Environment == CoreConstants.EnvironmentTypeEnum.Production)
                 {
-                    request.Headers.Host = "api-v2.service.example";
+                    request.Headers.Host = ApiHostName;
                     request.Headers.UserAgent.Add(new ProductInfoHeaderValue("ZALVAVIALite", _stateManager.AppState.Version));
                 }
 
@@ -184,7 +184,7 @@ public class APIStatusViewModel : PageViewModel
                 var request = new HttpRequestMessage(HttpMethod.Post, $"{baseUrl}{path}");
                 if (_stateManager.AppState.Environment == CoreConstants.EnvironmentTypeEnum.Production)
                 {
-                    request.Headers.Host = "api-v2.service.example";
+                    request.Headers.Host = ApiHostName;
                     request.Headers.UserAgent.Add(new ProductInfoHeaderValue("ZALVAVIALite", _stateManager.AppState.Version));
                 }
 

@@ -1,5 +1,6 @@
 using DravaTix.Desktop.Options;
 using ZalvaviaVPNLite.Core.Managers;
+using DravaTix.Desktop.Controls.Dialogs;
 using DravaTix.Desktop.Enums;
 using DravaTix.Desktop.States;
 using DravaTix.Desktop.Views.Dialogs;
@@ -142,9 +143,9 @@ public class AppViewModel : ViewModelBase
 
         // DialogHost shows one dialog per host, so any open dialog on "Window" is closed before
         // the exit dialog is shown.
-        if (DialogHostAvalonia.DialogHost.IsDialogOpen("Window"))
+        if (DialogHostAvalonia.DialogHost.IsDialogOpen(WindowDialogControl.DialogHostName))
         {
-            DialogHostAvalonia.DialogHost.Close("Window");
+            DialogHostAvalonia.DialogHost.Close(WindowDialogControl.DialogHostName);
         }
 
         DialogHostAvalonia.DialogHost.Show(new ExitDialogView(_windowState));
