@@ -132,10 +132,7 @@ public class APIStatusViewModel : PageViewModel
 
             try
             {
-                string baseUrl = url;
-                string path = "/health";
-
-                var request = new HttpRequestMessage(HttpMethod.Get, $"{baseUrl}{path}");
+                var request = new HttpRequestMessage(HttpMethod.Get, $"{url}/health");
                 // Production requests carry the API host name and an app User-Agent so the server
                 // routes them as normal API calls.
                 if (_stateManager.AppState.Environment == CoreConstants.EnvironmentTypeEnum.Production)
@@ -173,15 +170,12 @@ public class APIStatusViewModel : PageViewModel
             // Runs even if the GET failed, so each row always has both results.
             try
             {
-                string baseUrl = url;
-                string path = "/check-version";
-
                 var form = new Dictionary<string, string>
                 {
                     ["appId"] = _appSettings.AppId,
                 };
 
-                var request = new HttpRequestMessage(HttpMethod.Post, $"{baseUrl}{path}");
+                var request = new HttpRequestMessage(HttpMethod.Post, $"{url}/check-version");
                 if (_stateManager.AppState.Environment == CoreConstants.EnvironmentTypeEnum.Production)
                 {
                     request.Headers.Host = ApiHostName;

@@ -178,7 +178,7 @@ public class ProfileViewModel : AuthenticatedPageViewModel
         else if (result.Message == "MessageNetworkFailure_Text")
         {
             // The network-failure key is passed through unchanged as the notification text.
-            _notificationService.Notify(result.Message ?? result.Message, NotificationType.Error);
+            _notificationService.Notify(result.Message, NotificationType.Error);
         }
         else
         {

@@ -362,7 +362,7 @@ var localizedLanguages =
                 IsRegistering = false;
                 if (registerResult.Message == "MessageNetworkFailure_Text")
                 {
-                    _notificationService.Notify(registerResult.Message ?? registerResult.Message,
+                    _notificationService.Notify(registerResult.Message,
                     NotificationType.Error);
                     return;
                 }
@@ -405,15 +405,14 @@ var localizedLanguages =
 
         await Dispatcher.UIThread.InvokeAsync(() =>
         {
-            var targetSettings = settings;
             // The language is set to some other value first and then to the target. This forces a
             // change notification even when the target equals the current value, so the
             // subscription refreshes the texts. It needs the enum to have at least two values.
             var reverseLanguage = Enum.GetValues<ZalvaviaVPNLite.Core.Enums.LanguageEnum>()
-                .First(l => l != targetSettings.Language);
+                .First(l => l != settings.Language);
             _stateManager.SettingState.Language = reverseLanguage;
             
-            _stateManager.SettingState.Language = targetSettings.Language;
+            _stateManager.SettingState.Language = settings.Language;
 
             DravaTix.Desktop.Assets.Localizations.Resources.Culture = settings.Language switch
             {

@@ -217,7 +217,7 @@ public class VipDurationViewModel : ViewModelBase
     {
         try
         {
-            var result = new ZalvaviaVPNLite.Core.Managers.UserManager.VipDurationInfo();
+            UserManager.VipDurationInfo result;
             // 记录之前的状态
             if (_stateManager.UserState.RemainingVipDuration == null)
             {

@@ -98,7 +98,7 @@ public class VerifyEmailViewModel : SettingPageViewModel
                 // the general case below.
                 if (result.Message == "MessageNetworkFailure_Text")
                 {
-                    _notificationService.Notify(result.Message ?? result.Message, NotificationType.Error);
+                    _notificationService.Notify(result.Message, NotificationType.Error);
                     return;
                 }
 
