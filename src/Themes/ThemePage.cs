@@ -10,9 +10,9 @@ public class ThemePage
     /// <summary>
     /// Maps an app id to a theme. Any other value, null included, falls back to Zalvavia.
     /// </summary>
-    public static ThemeVariant GetTheme(string appName)
+    public static ThemeVariant GetTheme(string appId)
     {
-        return appName switch
+        return appId switch
         {
             "0" => Zalvavia,
             "3" => Pure,

@@ -438,8 +438,8 @@ public class ServerViewModel : AuthenticatedPageViewModel
         var nodeDict = StateManager.ServerState.Nodes.Where(node => !node.IsSmartConnect)
             .DistinctBy(node => node.Country ?? "Unknown").ToDictionary(node => node.Country ?? "Unknown", node => node);
         var servers = nodeDict.SelectMany(node => node.Value.Servers).ToList();
-        var psxml = _serverManager.GenerateSpeedTestConfigJson(servers);
-        var processId = _processManager.StartXrayProcessWithJson(psxml);
+        var configJson = _serverManager.GenerateSpeedTestConfigJson(servers);
+        var processId = _processManager.StartXrayProcessWithJson(configJson);
 
         // Without a process ID no checks are run, and nothing needs to be killed.
         if (!processId.HasValue) return;
