@@ -20,7 +20,7 @@ public class CopyService : ICopyService
         // Returns false without a notification when there is no window or clipboard. Success is
         // reported only after the text has been set.
         if (window?.Clipboard == null) return false;
-        await window.Clipboard.SetTextAsync(content); // ✅ 直接读取属性
+        await window.Clipboard.SetTextAsync(content);
 
         _notificationService.Notify("MessageCopyTextSuccess_Text", NotificationType.Success);
         return true;

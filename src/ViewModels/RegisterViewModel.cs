@@ -178,11 +178,11 @@ var localizedLanguages =
     {
         get 
         {
-            // Value 0 gets the Chinese icon. Every other value, including a null selection, gets
+            // CHS gets the Chinese icon. Every other value, including a null selection, gets
             // the English one.
             return SelectedLanguage?.Value switch
             {
-                0 => "avares://DravaTix.Desktop/Assets/Icons/language-cn.svg",
+                (int)LanguageEnum.CHS => "avares://DravaTix.Desktop/Assets/Icons/language-cn.svg",
                 _ => "avares://DravaTix.Desktop/Assets/Icons/language-en.svg"
             };
         }

@@ -7,7 +7,7 @@ namespace DravaTix.Desktop.Views.Common.VipDuration;
 public partial class VipDurationCounter : UserControl
 {
     /// <summary>
-    /// Loads the paired AXAML; the text binds to VipDurationText from the inherited DataContext.
+    /// Loads the paired AXAML; the text binds to DisplayValue from the inherited DataContext.
     /// </summary>
     public VipDurationCounter()
     {
