@@ -239,34 +239,27 @@ public class ProfileViewModel : AuthenticatedPageViewModel
 
     public async Task EnableTun()
     {
-        try
+        await _serverManager.EnableTunMode(_appSettings.AppId);
+
+        // EnableTunMode is awaited on every call, but the disconnect, state reset and node
+        // refresh run only when the flag was off, so a repeat call does not drop a live
+        // connection.
+        if (!AppState.IsTunEnabled)
         {
-            await _serverManager.EnableTunMode(_appSettings.AppId);
+            _serverManager.DisconnectFromServer(_proxysetting, _appSettings.AppId);
 
-            // EnableTunMode is awaited on every call, but the disconnect, state reset and node
-            // refresh run only when the flag was off, so a repeat call does not drop a live
-            // connection.
-            if (!AppState.IsTunEnabled)
-            {
-                _serverManager.DisconnectFromServer(_proxysetting, _appSettings.AppId);
+            // The flag is set after the disconnect, so the disconnect runs under the old mode.
+            AppState.IsTunEnabled = true;
 
-                // The flag is set after the disconnect, so the disconnect runs under the old mode.
-                AppState.IsTunEnabled = true;
+            LogHelper.Information("Advanced mode enabled", nameof(EnableTun));
 
-                LogHelper.Information("Advanced mode enabled", nameof(EnableTun));
-
-                // Server state is reset before the node list is reloaded, so the refresh does not
-                // work from nodes of the other mode.
-                _serverstate.Reset();
-                // The refresh is queued on the UI thread and not awaited, so the Server page can
-                // open before the node list is loaded.
-                Dispatcher.UIThread.InvokeAsync(async () => await _serverViewModel.Value.RefreshNodesAsync(true));
-                WindowState.SetCurrentPage(PageName.Server);
-            }
-        }
-        catch (Exception)
-        {
-            throw;
+            // Server state is reset before the node list is reloaded, so the refresh does not
+            // work from nodes of the other mode.
+            _serverstate.Reset();
+            // The refresh is queued on the UI thread and not awaited, so the Server page can
+            // open before the node list is loaded.
+            Dispatcher.UIThread.InvokeAsync(async () => await _serverViewModel.Value.RefreshNodesAsync(true));
+            WindowState.SetCurrentPage(PageName.Server);
         }
     }
 
